@@ -377,7 +377,7 @@ namespace IL.SQ
         /// Default model is time-invariant. Derived classes override these getters to vary the
         /// model with k.
         /// </summary>
-        protected virtual (Matrix F, Matrix H) GetDiscreteMatricesAtStep(int k)
+        protected virtual (Matrix matrixD, Matrix matrixG) GetDiscreteMatricesAtStep(int k)
         {
             return (F, H);
         }

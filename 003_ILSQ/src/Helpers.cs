@@ -74,7 +74,7 @@ namespace IL.SQ
             {
                 for (int j = 0; j < dimensionU; j++)
                 {
-                    rslt[i, j] = delegate (Vector u, Vector x) { return 0; };
+                    rslt[i, j] = delegate (in Vector u, in Vector x) { return 0; };
                 }
             }
 

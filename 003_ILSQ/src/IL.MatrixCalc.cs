@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 // ReSharper disable once CheckNamespace
-namespace IL.SQ
+namespace IL.MatrixCalc
 {
     public static class HelperEx
     {

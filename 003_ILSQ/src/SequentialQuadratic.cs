@@ -9,7 +9,7 @@ namespace IL.SQ
     /// <summary>
     /// Model function or partial derivative evaluated at control m and state x.
     /// </summary>
-    public delegate double CalcDelegate(Vector m, Vector x);
+    public delegate double CalcDelegate(in Vector m, in Vector x);
     public delegate bool ConditionToStopDelegate(double currCost, double prevCost, int iteration);
 
     /// <summary>

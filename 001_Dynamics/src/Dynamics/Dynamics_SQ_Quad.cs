@@ -256,67 +256,67 @@ namespace Dynamics
 			{
 				new OutputConfig
 				{
-					outputType = OutputType.control,
+					outputType = OutputType.Control,
 					index = 0,
 					title = "u1",
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.control,
+					outputType = OutputType.Control,
 					index = 1,
 					title = "u2",
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.control,
+					outputType = OutputType.Control,
 					index = 2,
 					title = "u3",
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.control,
+					outputType = OutputType.Control,
 					index = 3,
 					title = "u4",
 				},
 
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 0,
 					title = "x1 (phi)", 
 					funcConvert = rad => rad.ToDegrees()
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 1,
 					title = "x2 (d_phi/dt)", 
 					funcConvert = rad => rad.ToDegrees()
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 2, 
 					title = "x3 (theta)", 
 					funcConvert = rad => rad.ToDegrees()
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 3, 
 					title = "x4 (d_theta/dt)", 
 					funcConvert = rad => rad.ToDegrees()
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 4, 
 					title = "x5 (psi)", 
 					funcConvert = rad => rad.ToDegrees()
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 5, 
 					title = "x6 (d_psi/dt)", 
 					funcConvert = rad => rad.ToDegrees()
@@ -324,37 +324,37 @@ namespace Dynamics
 
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 6,
 					title = "x7 (x)" 
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 7,
 					title = "x8 (dx/dt)",
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 8,
 					title = "x9 (y)",
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 9,
 					title = "x10 (dy/dt)",
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 10,
 					title = "x11 (z)",
 				},
 				new OutputConfig
 				{
-					outputType = OutputType.state,
+					outputType = OutputType.State,
 					index = 11,
 					title = "x12 (dz/dt)",
 				},

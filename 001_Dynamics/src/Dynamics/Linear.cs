@@ -24,19 +24,19 @@ public class Linear: Helpers
             // Форматирование выходного файла
             new()
             {
-                outputType = OutputType.CONTROL,
+                outputType = OutputType.Control,
                 index = 0,
                 title = "m0 (Force)"
             },
             new()
             {
-                outputType = OutputType.STATE,
+                outputType = OutputType.State,
                 index = 0,
                 title = "x0 (Displacement)"
             },
             new()
             {
-                outputType = OutputType.STATE,
+                outputType = OutputType.State,
                 index = 1,
                 title = "x1 (Velocity)"
             }
@@ -108,7 +108,7 @@ public class Linear: Helpers
         IBaseLQ Task3 = SQ.Create(A, B, S, R, x0, xf, q, T, step);
         Task3.Id = "Linear";
         Task3.IsPlotRequired = true;
-        Task3.LogLevel = LogLevels.EVERY_ITERATION;
+        Task3.LogLevel = LogLevels.Full;
 
         Task3
         .RunOptimization()

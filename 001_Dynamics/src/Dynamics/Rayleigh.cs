@@ -20,19 +20,19 @@ public class Rayleigh: Helpers
             // Форматирование выходного файла
             new()
             {
-                outputType = OutputType.CONTROL,
+                outputType = OutputType.Control,
                 index = 0,
                 title = "m0"
             },
             new()
             {
-                outputType = OutputType.STATE,
+                outputType = OutputType.State,
                 index = 0,
                 title = "x0"
             },
             new()
             {
-                outputType = OutputType.STATE,
+                outputType = OutputType.State,
                 index = 1,
                 title = "x1"
             }
@@ -74,8 +74,8 @@ public class Rayleigh: Helpers
         // m0.
         CalcDelegate[] COEF_A =
         {
-            (m, x) => x[1],
-            (m, x) => -x[0] + (1.4 - 0.14 * Sq(x[1])) * x[1] + 4.0 * m[0]
+            (in m, in x) => x[1],
+            (in m, in x) => -x[0] + (1.4 - 0.14 * Sq(x[1])) * x[1] + 4.0 * m[0]
         };
 
         // Jacobian of COEF_A with respect to x. The derivative of 1.4 * x1 - 0.14 * x1^3 is 1.4 -
@@ -83,10 +83,10 @@ public class Rayleigh: Helpers
         CalcDelegate[,] COEF_Ax =
         {
             {
-                (m, x) => 0.0, (m, x) => 1.0
+                (in m, in x) => 0.0, (in m, in x) => 1.0
             },
             {
-                (m, x) => -1.0, (m, x) => -0.07 * 6.0 * Sq(x[1]) + 1.4
+                (in m, in x) => -1.0, (in m, in x) => -0.07 * 6.0 * Sq(x[1]) + 1.4
             }
         };
 
@@ -95,17 +95,17 @@ public class Rayleigh: Helpers
         CalcDelegate[,] COEF_Am =
         {
             {
-                (m, x) => 0.0
+                (in m, in x) => 0.0
             },
             {
-                (m, x) => 4.0
+                (in m, in x) => 4.0
             }
         };
 
         ControlCase Task1 = new()
         {
             Id = "Rayleigh_ExactGrads",
-            logLevel = LogLevels.EVERY_ITERATION,
+            logLevel = LogLevels.Full,
             isPlotRequired = true,
             maxIterations = 3
         };
@@ -134,7 +134,7 @@ public class Rayleigh: Helpers
         ControlCase Task2 = new()
         {
             Id = "Rayleigh_NumGrads",
-            logLevel = LogLevels.EVERY_ITERATION,
+            logLevel = LogLevels.Full,
             isPlotRequired = true,
             maxIterations = 3,
         };

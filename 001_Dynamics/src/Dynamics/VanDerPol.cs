@@ -20,19 +20,19 @@ public class VanDerPol: Helpers
             // Форматирование выходного файла
             new()
             {
-                outputType = OutputType.CONTROL,
+                outputType = OutputType.Control,
                 index = 0,
                 title = "m0"
             },
             new()
             {
-                outputType = OutputType.STATE,
+                outputType = OutputType.State,
                 index = 0,
                 title = "x0"
             },
             new()
             {
-                outputType = OutputType.STATE,
+                outputType = OutputType.State,
                 index = 1,
                 title = "x1"
             }
@@ -78,18 +78,18 @@ public class VanDerPol: Helpers
         // Right-hand side: x0' = x1 and x1' = μ(1 - x0^2) * x1 - x0 + m0.
         CalcDelegate[] COEF_A =
         {
-            (m, x) => x[1],
-            (m, x) => μ_ * (1.0 - Sq(x[0])) * x[1] - x[0] + m[0]
+            (in m, in x) => x[1],
+            (in m, in x) => μ_ * (1.0 - Sq(x[0])) * x[1] - x[0] + m[0]
         };
         // Jacobian of COEF_A with respect to x. Differentiating x1' by x0 gives -2μ * x0 * x1 - 1,
         // and by x1 gives μ(1 - x0^2). Keep this table matched to COEF_A.
         CalcDelegate[,] COEF_Ax =
         {
             {
-                (m, x) => 0.0, (m, x) => 1.0
+                (in m, in x) => 0.0, (in m, in x) => 1.0
             },
             {
-                (m, x) => -(2.0 * μ_* x[0] * x[1] + 1), (m, x) => μ_* (1.0 - Sq(x[0]))
+                (in m, in x) => -(2.0 * μ_* x[0] * x[1] + 1), (in m, in x) => μ_* (1.0 - Sq(x[0]))
             }
         };
 
@@ -98,17 +98,17 @@ public class VanDerPol: Helpers
         CalcDelegate[,] COEF_Am =
         {
             {
-                (m, x) => 0.0
+                (in m, in x) => 0.0
             },
             {
-                (m, x) => 1.0
+                (in m, in x) => 1.0
             }
         };
 
         ControlCase Task1 = new()
         {
             Id = "VanDerPol_ExactGrads",
-            logLevel = LogLevels.EVERY_ITERATION,
+            logLevel = LogLevels.Full,
             isPlotRequired = true,
             maxIterations = 10
         };
@@ -126,7 +126,7 @@ public class VanDerPol: Helpers
         ControlCase Task2 = new()
         {
             Id = "VanDerPol_NumGrads",
-            logLevel = LogLevels.EVERY_ITERATION,
+            logLevel = LogLevels.Full,
             isPlotRequired = true,
             maxIterations = 10
         };
