@@ -7,6 +7,21 @@ class Program
 		string nl = Environment.NewLine;
 		Console.WriteLine($"{"---------------------------------"}{nl}{"Sequential Quadratic Optimization"}{nl}{"v. 3.0"}{nl}{"---------------------------------"}{nl}");
 
+		using (Dynamics.Linear l = new())
+		{
+			l.Process();
+		}
+
+		using (Dynamics.VanDerPol v = new())
+		{
+			v.Process();
+		}
+
+		using (Dynamics.Rayleigh r = new())
+		{
+			r.Process();
+		}
+
 		// Quad is disposed when this block exits, after the key press below.
 		using (Dynamics.Quad q = new())
 		{
