@@ -136,7 +136,7 @@ namespace IL.SQ
         {
             foreach (var process in GraphicProcesses)
             {
-                process.Kill();
+                process?.Kill();
             }
         }
 
