@@ -575,11 +575,9 @@ namespace IL.MatrixCalc
                 Matrix tmpA = A;
                 Matrix tmp_ = _;
 
-                // denom is dt/n here, not dt^n/n!. Each step multiplies by it: after n=1 it is dt,
-                // and after n=2 it is dt*(dt/2), a product of the step ratios.
-                denom *= dt / n;
-                // Then A = A * a * denom. With denom accumulating, A picks up extra dt factors
-                // beyond the n-th term's dt^n/n!.
+                // denom is the step ratio dt/n, so A = A * a * denom turns the previous term into
+                // the n-th term (a dt)^n/n!.
+                denom = dt / n;
                 A *= a * denom;
                 Ad += A;
 
@@ -671,9 +669,9 @@ namespace IL.MatrixCalc
                     txt = txt.Substring(k);
                 }
             }
-            // The span runs from just after "[[" past "]]". Brackets are stripped, then splitting
+            // The span runs from just after "[[" through "]]". Brackets are stripped, then splitting
             // is on spaces only. Newline-joined tokens may fail TryParse and be skipped.
-            string[] arr = txt.Substring(j + 2, (k - j)).Replace("[", String.Empty).Replace("]", String.Empty).Split(' ');
+            string[] arr = txt.Substring(j + 2, (k - j - 2)).Replace("[", String.Empty).Replace("]", String.Empty).Split(' ');
             Matrix m = new Matrix(dimension1, dimension2);
             int cnt = 0;
             foreach (string s in arr)
