@@ -35,8 +35,8 @@ namespace IL.MatrixCalc
             if (d == 0) return 0;
 
             int n;
-            double x = d;
-            // n counts the integer digits of positive d. For negative d, or d below 1, n stays 0.
+            double x = Abs(d);
+            // n counts the integer digits of |d|. For |d| below 1, n stays 0.
             for (n = 0; x >= 1; n++) { x /= 10; }
 
             // For example, d=123.456 with digits=4 gives n=3 and scale 10, so r=1234.56 rounds to
