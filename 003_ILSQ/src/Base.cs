@@ -292,11 +292,11 @@ namespace IL.SQ
                     {
                         double avgVal = avg[i, j];
                         var delta = Abs(inputAndFeedback[d].Feedback[i, j] - avgVal);
-                        // Elements whose mean is at or below 1e-10, including all negative means,
-                        // are left out of the deviation. For example, with avg 2 and values 1 and
-                        // 3 over N=2, each value contributes 0.5/2*100, giving 50%.
-                        if (delta > 1e-10 && avgVal > 1e-10)
-                            avgDelta[i, j] += delta / avgVal / N * 100;
+                        // Elements whose mean is at or below 1e-10 in size are left out of the
+                        // deviation. For example, with avg 2 and values 1 and 3 over N=2, each
+                        // value contributes 0.5/2*100, giving 50%.
+                        if (delta > 1e-10 && Abs(avgVal) > 1e-10)
+                            avgDelta[i, j] += delta / Abs(avgVal) / N * 100;
                     }
                 }
             }
