@@ -96,5 +96,24 @@ namespace Tests
             }
             Assert.True(File.Exists(Path.Combine(model.RootOutputDir, "Simulation", "Euler.csv")));
         }
+        [Fact]
+        public void FeedbackAnalysisMeasuresNegativeGainsLikeTheirMirror()
+        {
+            Matrix Deviation(double gain, string id)
+            {
+                var lq = SQ.Create(A, new Matrix(2, 1) { [1, 0] = gain }, new Matrix(2, 2).MakeDiag(1.0, 1.0), new Matrix(1, 1).MakeDiag(0.1),
+                    new Vector(1.0, 0.0), new Vector(0.0), new Vector(0.0, 0.0), 0.1, 100);
+                lq.Id = id;
+                lq.RunOptimization();
+                lq.FeedbackAnalysis("Feedback");
+                return Matrix.FromTextFile(Path.Combine(lq.RootOutputDir, "Feedback", id + "_AverageFeedback.txt"), 1, 2, 2);
+            }
+
+            var negative = Deviation(-1.0, "Negative");
+            var positive = Deviation(1.0, "Positive");
+
+            Assert.True(negative[0, 0] > 0 && negative[0, 1] > 0);
+            Assert.True(negative == positive);
+        }
     }
 }
