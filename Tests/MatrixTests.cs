@@ -23,6 +23,7 @@ namespace Tests
                 }
             }
         }
+
         [Fact]
         public void ObtainDiscreteMatricesFollowsExactDiscretisation()
         {

@@ -16,9 +16,9 @@ namespace Tests
         static Matrix A => new Matrix(2, 2) { [0, 1] = 1.0 };
         static Matrix B => new Matrix(2, 1) { [1, 0] = 1.0 };
 
-        static IBaseLQExt CreateLQ(string id)
+        static IBaseLQExt CreateLQ(string id, double gain = 1.0)
         {
-            var lq = SQ.Create(A, B, new Matrix(2, 2).MakeDiag(1.0, 1.0), new Matrix(1, 1).MakeDiag(0.1),
+            var lq = SQ.Create(A, new Matrix(2, 1) { [1, 0] = gain }, new Matrix(2, 2).MakeDiag(1.0, 1.0), new Matrix(1, 1).MakeDiag(0.1),
                 new Vector(1.0, 0.0), new Vector(0.0), new Vector(0.0, 0.0), 0.1, 100);
             lq.Id = id;
             return lq;
@@ -96,14 +96,13 @@ namespace Tests
             }
             Assert.True(File.Exists(Path.Combine(model.RootOutputDir, "Simulation", "Euler.csv")));
         }
+
         [Fact]
         public void FeedbackAnalysisMeasuresNegativeGainsLikeTheirMirror()
         {
             Matrix Deviation(double gain, string id)
             {
-                var lq = SQ.Create(A, new Matrix(2, 1) { [1, 0] = gain }, new Matrix(2, 2).MakeDiag(1.0, 1.0), new Matrix(1, 1).MakeDiag(0.1),
-                    new Vector(1.0, 0.0), new Vector(0.0), new Vector(0.0, 0.0), 0.1, 100);
-                lq.Id = id;
+                var lq = CreateLQ(id, gain);
                 lq.RunOptimization();
                 lq.FeedbackAnalysis("Feedback");
                 return Matrix.FromTextFile(Path.Combine(lq.RootOutputDir, "Feedback", id + "_AverageFeedback.txt"), 1, 2, 2);
