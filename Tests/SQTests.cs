@@ -98,6 +98,23 @@ namespace Tests
         }
 
         [Fact]
+        public void StepLogsLandInCaseLogFolderOnlyAtTheirLevel()
+        {
+            var logged = CreateLQ("Logged");
+            logged.LogLevel = LogLevels.Short;
+            logged.RunOptimization();
+
+            string log = Path.Combine(logged.RootOutputDir, "Optimization", "Case_Logged", "Log", "Log_Logged_direct_iteration_1_step_0.txt");
+            Assert.Contains("State", File.ReadAllText(log));
+
+            var silent = CreateLQ("Silent");
+            silent.LogLevel = LogLevels.None;
+            silent.RunOptimization();
+
+            Assert.False(Directory.Exists(Path.Combine(silent.RootOutputDir, "Optimization", "Case_Silent")));
+        }
+
+        [Fact]
         public void FeedbackAnalysisMeasuresNegativeGainsLikeTheirMirror()
         {
             Matrix Deviation(double gain, string id)

@@ -678,7 +678,7 @@ namespace IL.SQ
             string logFolderPath = Path.Combine(RootOutputDir, "Optimization", "Case_" + Id);
             if (!Directory.Exists(logFolderPath))
                 Directory.CreateDirectory(logFolderPath);
-            string logFolderName = logFolderPath + "\\Log";
+            string logFolderName = Path.Combine(logFolderPath, "Log");
             if (!Directory.Exists(logFolderName))
                 Directory.CreateDirectory(logFolderName);
             string msg = $"{Nl}Case {Id}, {title}{ob}";
@@ -686,7 +686,7 @@ namespace IL.SQ
 
             // Each combination of direction, iteration and step has its own file, and text is
             // appended, so repeated runs keep adding to the same files.
-            File.AppendAllText($"{logFolderName}\\Log_{Id}_{direction}_iteration_{iteration}_step_{k}.txt", msg);
+            File.AppendAllText(Path.Combine(logFolderName, $"Log_{Id}_{direction}_iteration_{iteration}_step_{k}.txt"), msg);
         }
 
         public IBase Plots(Action<string, string, string, IList<Vector>, IList<Vector>, double> actionPlot, string act, bool isWithControl = false)
