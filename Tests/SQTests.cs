@@ -73,6 +73,11 @@ namespace Tests
             Assert.Equal("Time,m0,x0,x1", lines[0]);
             Assert.Equal("9.9,0,9.9,1", lines[100]);
 
+            // No feedback matrix means zero feedback: m = 1 accelerates the state from rest.
+            var open = lq.Simulate("_open", null, new Vector(1.0), null, new Vector(0.0, 0.0));
+
+            Assert.Equal(0.5 * 9.9 * 9.9, open.Last()[0], 10);
+
             var optimised = lq.Simulate("_opt", null, (IList<Vector>)null, (IList<Matrix>)null, null);
 
             Assert.Equal(0.0, optimised[0][0]);
