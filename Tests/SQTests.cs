@@ -51,6 +51,18 @@ namespace Tests
             // Mid-way through each half the state sits at that half's target.
             Assert.Equal(1.0, tracking.State[N / 4][0], 1);
             Assert.Equal(-1.0, tracking.State[3 * N / 4][0], 1);
+
+            // The control gain flips sign half-way, so each half needs its own feedback.
+            Matrix flipped = new Matrix(2, 1) { [1, 0] = -1.0 };
+            var lstB = Enumerable.Range(0, N).Select(k => k < N / 2 ? B : flipped).ToList();
+            var varying = SQ.Create(SQ.CreateList(A, N), lstB,
+                SQ.CreateList(new Matrix(2, 2).MakeDiag(1.0, 1.0), N), SQ.CreateList(new Matrix(1, 1).MakeDiag(0.1), N),
+                SQ.CreateList(new Vector(1.0, 0.0), N), SQ.CreateList(new Vector(0.0), N), new Vector(0.0, 0.0), 0.1);
+            varying.Id = "Varying";
+
+            varying.RunOptimization();
+
+            Assert.Equal(1.0, varying.State[3 * N / 4][0], 1);
         }
 
         [Fact]

@@ -25,6 +25,9 @@ namespace IL.SQ
         {
             _lstA = lstA;
             _lstB = lstB;
+            // A model that varies over the steps varies the feedback and input as well.
+            IsConstFeedbackFor1stIteration &= lstA.Distinct().Count() == 1 && lstB.Distinct().Count() == 1;
+            IsConstInputFor1stIteration &= IsConstFeedbackFor1stIteration;
         }
 
         protected Tracking(List<Matrix> lstQ, List<Matrix> lstZ, List<Vector> lstR, List<Vector> lstU, Vector xInit, double dt):
