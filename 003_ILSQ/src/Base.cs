@@ -330,8 +330,8 @@ namespace IL.SQ
             var res = (avg - sum) / avg * 100;
 
             // prev is updated only when a number is returned, so an early NaN return leaves the
-            // previous sum in place.
-            prev = sum;
+            // previous average in place.
+            prev = avg;
             return res;
         }
 
