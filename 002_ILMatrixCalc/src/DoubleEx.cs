@@ -36,8 +36,10 @@ namespace IL.MatrixCalc
 
             int n;
             double x = Abs(d);
-            // n counts the integer digits of |d|. For |d| below 1, n stays 0.
+            // n counts the integer digits of |d|. For |d| below 0.1, n is minus the count of zeros
+            // after the point, so these keep their digits as well.
             for (n = 0; x >= 1; n++) { x /= 10; }
+            for (; x < 0.1; n--) { x *= 10; }
 
             // For example, d=123.456 with digits=4 gives n=3 and scale 10, so r=1234.56 rounds to
             // 1235 and the result is 123.5.
