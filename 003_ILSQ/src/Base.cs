@@ -516,7 +516,7 @@ namespace IL.SQ
 
         public IList<Vector> Simulate(string titleSuffix, IList<OutputConfig> lstOutputConfig, Vector control, Matrix feedback, Vector xinit = null, Action<string, string, string, IList<Vector>, IList<Vector>, double> actionPlot = null)
         {
-            return this.Simulate(titleSuffix, lstOutputConfig, new List<Vector> { control }, (object)feedback == null ? null : new List<Matrix> { feedback }, xinit, actionPlot);
+            return this.Simulate(titleSuffix, lstOutputConfig, new List<Vector> { control }, feedback, xinit, actionPlot);
         }
         public IList<Vector> Simulate(string titleSuffix, IList<OutputConfig> lstOutputConfig, IList<Vector> control, Matrix feedback, Vector xinit = null, Action<string, string, string, IList<Vector>, IList<Vector>, double> actionPlot = null)
         {
