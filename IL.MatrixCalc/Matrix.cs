@@ -332,12 +332,10 @@ namespace IL.MatrixCalc
                     return ((Math.Abs(_val[0, 0]) > 1.0E-7)) ? (new Matrix(1, 1) { [0, 0] = (1.0 / _val[0, 0]) } ) : null;
                 }
 
-                // x is never written, because MatrixDecompose copies it into lum. result is only a
-                // correctly sized buffer whose contents are fully overwritten.
-                double[][] x = this.DoubleArray;
-
+                // MatrixDecompose works on a copy of the values. result is only a correctly sized
+                // buffer whose contents are fully overwritten.
                 double[][] result = this.DoubleArray;
-                Matrix.MatrixDecompose(x, out double[][] lum, out int[] perm);
+                Matrix.MatrixDecompose(this.DoubleArray, out double[][] lum, out int[] perm);
                 double[] b = new double[n];
                 for (int i = 0; i < n; ++i)
                 {
@@ -348,7 +346,7 @@ namespace IL.MatrixCalc
                         b[j] = (i == perm[j] ? 1.0 : 0.0);
                     }
 
-                    double[] x_i = Matrix.Helper(lum, b);
+                    double[] x_i = Matrix.SolveLU(lum, b);
                     for (int j = 0; j < n; ++j)
                     {
                         // Solutions are stored as columns, so result[j][i] is written and not
@@ -508,7 +506,7 @@ namespace IL.MatrixCalc
         /// Solves LU x = b. First forward substitution with the unit-diagonal L, then back
         /// substitution dividing by U's diagonal. b is copied, not modified.
         /// </summary>
-        private static double[] Helper(double[][] luMatrix, double[] b)
+        private static double[] SolveLU(double[][] luMatrix, double[] b)
         {
             int n = luMatrix.Length;
             double[] x = new double[n];
@@ -564,8 +562,8 @@ namespace IL.MatrixCalc
             double denom = 1;
             Matrix A = new Matrix(I);
             Matrix Ad = new Matrix(I);
-            // _ holds the current Bd series term. Its shape is rows(a) x cols(b).
-            Matrix _ = new Matrix(a.Dimension1, b.Dimension2, 0);
+            // B holds the current Bd series term. Its shape is rows(a) x cols(b).
+            Matrix B = new Matrix(a.Dimension1, b.Dimension2, 0);
             Matrix Bd = new Matrix(a.Dimension1, b.Dimension2, 0);
 
             for (n = 1; n <= imax && !finished; ++n)
@@ -573,7 +571,7 @@ namespace IL.MatrixCalc
                 // tmpA is the previous A term, (a dt)^(n-1)/(n-1)!. Each Bd term uses it before A
                 // advances.
                 Matrix tmpA = A;
-                Matrix tmp_ = _;
+                Matrix tmpB = B;
 
                 // denom is the step ratio dt/n, so A = A * a * denom turns the previous term into
                 // the n-th term (a dt)^n/n!.
@@ -581,14 +579,14 @@ namespace IL.MatrixCalc
                 A *= a * denom;
                 Ad += A;
 
-                _ = tmpA * b * denom;
-                Bd += _;
+                B = tmpA * b * denom;
+                Bd += B;
 
                 // The loop stops once both the A and B terms change by no more than eps between
                 // iterations, or after imax terms.
                 bool stopA = Matrix.IsStop(A, tmpA, eps);
-                bool stop_ = Matrix.IsStop(_, tmp_, eps);
-                finished = (stopA && stop_);
+                bool stopB = Matrix.IsStop(B, tmpB, eps);
+                finished = (stopA && stopB);
             }
 
             return (Ad, Bd);
@@ -648,7 +646,7 @@ namespace IL.MatrixCalc
                 sb.Append("]" + p + Environment.NewLine);
             }
 
-            return String.Format("{0}", sb);
+            return sb.ToString();
         }
 
 
