@@ -38,7 +38,7 @@ namespace IL.Plot
 
             #region create data
 
-            var data1 = new List<Vector>();
+            var selected = new List<Vector>();
             for (int i = 0; i < data.Count; i++)
             {
                 var v = new Vector(indices.Length, 0);
@@ -50,25 +50,25 @@ namespace IL.Plot
                     v[ind] = convert != null && convert.Length > ind ? convert[ind](data[i][j]) : data[i][j];
                     ind++;
                 }
-                data1.Add(v);
+                selected.Add(v);
             }
-            var s1 = new StringBuilder("import Plot as pt" + Nl);
-            s1.Append(data1.ToPyArray("data"));
+            var sb = new StringBuilder("import Plot as pt" + Nl);
+            sb.Append(selected.ToPyArray("data"));
 
             //curveNames
-            s1.Append("curveNames = [");
+            sb.Append("curveNames = [");
             for (int i = 0; i < curveNames.Length; i++)
             {
-                s1.Append("\"" + curveNames[i] + "\"");
-                if (i + 1 < curveNames.Length) s1.Append(",");
+                sb.Append("\"" + curveNames[i] + "\"");
+                if (i + 1 < curveNames.Length) sb.Append(",");
             }
-            s1.Append("]" + Nl);
+            sb.Append("]" + Nl);
             // Passes the column count of the first row, so data must hold at least one row. With
             // indices {0,3} and dt 0.5 this writes "pt.Plot.Plot(data, curveNames, 2, 0.5, ...)".
-            s1.Append(string.Format(
+            sb.Append(string.Format(
                 CultureInfo.InvariantCulture,
                 "pt.Plot.Plot(data, curveNames, {0}, {1}, path = \"{2}_{3}.png\", title = \"{4}\", xlabel = \"{5}\", ylabel = \"{6}\"){7}",
-                data1.First().Dimension1,
+                selected.First().Dimension1,
                 dt,
                 path,
                 id,
@@ -81,7 +81,7 @@ namespace IL.Plot
 
             // Backslashes become forward slashes, which also rewrites Windows paths embedded in
             // the script into a form Python accepts.
-            File.WriteAllText(fn, string.Format("{0}", s1).Replace("\\", "/"));
+            File.WriteAllText(fn, sb.ToString().Replace("\\", "/"));
 
             // --- run python code
 
@@ -100,14 +100,14 @@ namespace IL.Plot
                 // The counter is static, so the warning prints once per process, not per Plot
                 // instance.
                 _messageCount++;
-                var c1 = Console.ForegroundColor;
-                var c2 = Console.BackgroundColor;
+                var foreground = Console.ForegroundColor;
+                var background = Console.BackgroundColor;
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console.BackgroundColor = ConsoleColor.Black;
                 Console.WriteLine(Nl + Nl + "=> Warning. Plots can't be drawn since Python is either not installed or the path to \"python.exe\" is not set." +
                     Nl + "Absolute path to \"python.exe\" should be set either as environment variable PYTHON or in \"App.config\" in proprty \"Python\"." + Nl);
-                Console.ForegroundColor = c1;
-                Console.BackgroundColor = c2;
+                Console.ForegroundColor = foreground;
+                Console.BackgroundColor = background;
             }
 
             return p;

@@ -9,26 +9,26 @@ namespace IL.Plot
     {
         public static string ToPyArray(this IList<Vector> lstV, string varName)
         {
-            var s1 = new StringBuilder(varName + " = [" + Plot.Nl);
+            var sb = new StringBuilder(varName + " = [" + Plot.Nl);
             for (int i = 0; i < lstV.Count; i++)
             {
                 var v = lstV[i];
-                s1.Append("[");
+                sb.Append("[");
                 for (int j = 0; j < v.Dimension1; j++)
                 {
                     // InvariantCulture keeps '.' as the decimal separator so the numbers parse as
                     // Python literals in any locale.
-                    s1.Append(string.Format(CultureInfo.InvariantCulture, "{0}", v[j]));
-                    if (j + 1 < v.Dimension1) s1.Append(",");
+                    sb.Append(string.Format(CultureInfo.InvariantCulture, "{0}", v[j]));
+                    if (j + 1 < v.Dimension1) sb.Append(",");
                 }
-                s1.Append("]");
+                sb.Append("]");
                 // Every row but the last gets a trailing comma, giving a nested Python list
                 // literal.
-                if (i + 1 < lstV.Count) s1.Append(",");
-                s1.Append(Plot.Nl);
+                if (i + 1 < lstV.Count) sb.Append(",");
+                sb.Append(Plot.Nl);
             }
-            s1.Append("]" + Plot.Nl);
-            return string.Format("{0}", s1);
+            sb.Append("]" + Plot.Nl);
+            return sb.ToString();
         }
     }
 }
