@@ -265,7 +265,7 @@ namespace IL.SQ
         {
             string dirpath = Helpers.GetDir(Path.Combine(RootOutputDir, operationName));
             string fileName = Id + "_AverageFeedback";
-            string fullpath = Path.Combine(dirpath, fileName + ".txt") ?? "";
+            string fullpath = Path.Combine(dirpath, fileName + ".txt");
 
             Matrix feedback = inputAndFeedback[N - 1].Feedback;
             Matrix avg = new Matrix(feedback.Dimension1, feedback.Dimension2, 0);
@@ -355,10 +355,9 @@ namespace IL.SQ
                 Matrix Z = GetWeightsControlMatrixAtStep(k);
                 Vector x = GetStateAtStep(k + 1);
                 Vector m = GetOpenLoopControlAtStep(k);
-                Matrix stmp1 = r - x;
-                Matrix stmp2 = u - m;
-                Matrix mtmp1 = stmp1.T * Q * stmp1 + stmp2.T * Z * stmp2;
-                cost += (double)mtmp1;
+                Matrix stateError = r - x;
+                Matrix controlError = u - m;
+                cost += stateError.T * Q * stateError + controlError.T * Z * controlError;
             }
 
             return cost;
@@ -615,7 +614,7 @@ namespace IL.SQ
         {
             string dirpath = Helpers.GetDir(Path.Combine(RootOutputDir, operationName));
             string fileName = this.Id + titleSuffix?.Replace(" ", "_");
-            string fullpath = Path.Combine(dirpath, fileName + ".csv") ?? "";
+            string fullpath = Path.Combine(dirpath, fileName + ".csv");
 
             // !!! Header        
             var conf = GetConfig(lstOutputConfig, OutputType.Time);
