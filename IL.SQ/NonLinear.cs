@@ -230,24 +230,21 @@ namespace IL.SQ
 
         public INonLinearQ OutputExecutionDetails(bool isExactGradient)
         {
-            void CnslWrt(string s) => Console.WriteLine(s);
-            string sParId = $"Case {Id} ";
-            var lnth = NumOfIterations;
-            var relCostDiffPerCent = RelativeCostDifferenceInPerCent;
+            string casePrefix = $"Case {Id} ";
             string s = isExactGradient ? "Exact" : "Numerical";
-            CnslWrt(sParId + s + " gradients computing.");
-            CnslWrt($"{sParId}Num. of steps = {lnth}");
+            Console.WriteLine(casePrefix + s + " gradients computing.");
+            Console.WriteLine($"{casePrefix}Num. of steps = {NumOfIterations}");
             // With a single step, the relative difference is meaningless, so the constant-flag
             // values are reported instead.
-            if (lnth == 1)
+            if (NumOfIterations == 1)
             {
-                CnslWrt($"{sParId}Is feedback constant? {IsConstFeedbackFor1stIteration}");
-                CnslWrt($"{sParId}Is input    constant? {IsConstInputFor1stIteration}");
+                Console.WriteLine($"{casePrefix}Is feedback constant? {IsConstFeedbackFor1stIteration}");
+                Console.WriteLine($"{casePrefix}Is input    constant? {IsConstInputFor1stIteration}");
             }
             else
             {
                 // ReSharper disable once FormatStringProblem
-                CnslWrt($"{sParId}Relative cost difference {relCostDiffPerCent:G3} per cent");
+                Console.WriteLine($"{casePrefix}Relative cost difference {RelativeCostDifferenceInPerCent:G3} per cent");
             }
 
             return this;
