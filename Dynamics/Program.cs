@@ -5,7 +5,7 @@ class Program
 	static void Main(string[] args)
 	{
 		string nl = Environment.NewLine;
-		Console.WriteLine($"{"---------------------------------"}{nl}{"Sequential Quadratic Optimization"}{nl}{"v. 3.0"}{nl}{"---------------------------------"}{nl}");
+		Console.WriteLine($"---------------------------------{nl}Sequential Quadratic Optimization{nl}v. 3.0{nl}---------------------------------{nl}");
 
 		using (Dynamics.Linear l = new())
 		{
@@ -27,7 +27,7 @@ class Program
 		{
 			q.Process();
 
-			Console.WriteLine($"{"Sequential Quadratic Optimization"} ends{nl}{nl}Press any key to quit... ");
+			Console.WriteLine($"Sequential Quadratic Optimization ends{nl}{nl}Press any key to quit... ");
 			Console.ReadKey();
 		}
 	}
