@@ -105,16 +105,16 @@ public class Linear: Helpers
 
         // Built from constant matrices, so no derivative callbacks are needed, unlike the
         // nonlinear tasks.
-        IBaseLQ Task3 = SQ.Create(A, B, S, R, x0, xf, q, T, step);
-        Task3.Id = "Linear";
-        Task3.IsPlotRequired = true;
-        Task3.LogLevel = LogLevels.Full;
+        IBaseLQ linear = SQ.Create(A, B, S, R, x0, xf, q, T, step);
+        linear.Id = "Linear";
+        linear.IsPlotRequired = true;
+        linear.LogLevel = LogLevels.Full;
 
-        Task3
+        linear
         .RunOptimization()
         .Output2Csv("Linear", fmts)
         .Plots(DrawPlots, "Linear", true);
-        Console.WriteLine($"End \"{"Linear Tracking"}\"{Environment.NewLine}{Environment.NewLine}");
+        Console.WriteLine($"End \"Linear Tracking\"{Environment.NewLine}{Environment.NewLine}");
     }
 
     /// <summary>
@@ -123,8 +123,8 @@ public class Linear: Helpers
     /// </summary>
     private void DrawPlots(string path, string kind, string id, IList<Vector> control, IList<Vector> state, double dt)
     {
-        var id2 = id.Replace("_", " ");
-        var title = $"{kind} {id2}";
+        var caseID = id.Replace("_", " ");
+        var title = $"{kind} {caseID}";
         GraphicProcesses.Add(new Plot().Draw(
             Plot.Combine(control, state),
             new[]

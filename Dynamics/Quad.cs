@@ -4,6 +4,7 @@ using IL.SQ;
 using IL.MatrixCalc;
 using IL.Plot;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 
 namespace Dynamics
 {
@@ -45,14 +46,10 @@ namespace Dynamics
 			// Degree-to-radian conversion must happen before the case vectors below are built from
 			// the same arrays.
 			var data = DataTransformation(GetConfig<QuadData>());
-			var modelParameters = GetModelParameters(data);
 
 			// These fields must be set before Parallel.ForEach, because the dynamics and gradient
 			// delegates read them whenever they are invoked. All cases share them read-only.
-			g = modelParameters.Item1;
-			mass = modelParameters.Item2;
-			a = modelParameters.Item3;
-			b = modelParameters.Item4;
+			(g, mass, a, b) = GetModelParameters(data);
 
 			// A concurrent bag is used because cases add from parallel threads. The returned order
 			// need not match ControlCases.
@@ -82,7 +79,7 @@ namespace Dynamics
 			// optimized systems.
 			Ex.Simulate(cbagDynamicSystem, OutputFormat, data.Simulations, DrawPlots);
 
-			Console.WriteLine($"End \"{"Quadcopter"}\"{Environment.NewLine}{Environment.NewLine}");
+			Console.WriteLine($"End \"Quadcopter\"{Environment.NewLine}{Environment.NewLine}");
 
 			return cbagDynamicSystem.ToArray();
 		}
@@ -250,9 +247,9 @@ namespace Dynamics
 		/// The angle and angle-rate columns are written in degrees, while positions and velocities
 		/// stay in the model's units.
 		/// </summary>
-		private static System.Collections.Generic.IList<OutputConfig> GetOutputFormatting()
+		private static IList<OutputConfig> GetOutputFormatting()
 		{
-			return new System.Collections.Generic.List<OutputConfig>
+			return new List<OutputConfig>
 			{
 				new OutputConfig
 				{
@@ -361,7 +358,7 @@ namespace Dynamics
 			};
 		}
 
-		private void DrawPlots(string path, string kind, string id, System.Collections.Generic.IList<Vector>? control, System.Collections.Generic.IList<Vector>? state, double dt)
+		private void DrawPlots(string path, string kind, string id, IList<Vector>? control, IList<Vector>? state, double dt)
 		{
 			// Underscores are removed only for the plot titles. File names keep the raw id.
 			var caseID = id.Replace("_", " ");

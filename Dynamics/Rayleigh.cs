@@ -102,7 +102,7 @@ public class Rayleigh: Helpers
             }
         };
 
-        ControlCase Task1 = new()
+        ControlCase exactGradsCase = new()
         {
             Id = "Rayleigh_ExactGrads",
             logLevel = LogLevels.Full,
@@ -112,7 +112,7 @@ public class Rayleigh: Helpers
 
         // Exact-gradient overload: the step 0.01 comes before q, and 501 points give a horizon of
         // 500 * 0.01 = 5 s.
-        var Task1x = SQ.Create(
+        var exactGrads = SQ.Create(
                 COEF_A,
                 COEF_Ax,
                 COEF_Am,
@@ -123,15 +123,15 @@ public class Rayleigh: Helpers
                 0.01,
                 q,
                 501)
-            .Config(Task1);
+            .Config(exactGradsCase);
 
 
-        Task1x
+        exactGrads
         .RunOptimization()
         .Output2Csv("Rayleigh_ExactGrads", fmts)
         .Plots(DrawPlots, "Rayleigh_ExactGrads", true);
 
-        ControlCase Task2 = new()
+        ControlCase numGradsCase = new()
         {
             Id = "Rayleigh_NumGrads",
             logLevel = LogLevels.Full,
@@ -141,7 +141,7 @@ public class Rayleigh: Helpers
 
         // Numerical-gradient overload: the two vectors of 0.1 replace the Jacobian tables, and q
         // now comes before the step, the reverse of the exact overload.
-        var Task2y = SQ.Create(
+        var numGrads = SQ.Create(
                 COEF_A,
                 new Vector(1, 0.1),
                 new Vector(2, 0.1),
@@ -153,12 +153,12 @@ public class Rayleigh: Helpers
                 0.01,
                 501);
 
-        Task2y.
-            Config(Task2)
+        numGrads.
+            Config(numGradsCase)
             .RunOptimization()
             .Output2Csv("Rayleigh_NumGrads", fmts)
             .Plots(DrawPlots, "Rayleigh_NumGrads", true);
-        Console.WriteLine($"End \"{"Rayleigh, TomLabOpt 91"}\"{Environment.NewLine}{Environment.NewLine}");
+        Console.WriteLine($"End \"Rayleigh, TomLabOpt 91\"{Environment.NewLine}{Environment.NewLine}");
     }
 
     /// <summary>
@@ -167,8 +167,8 @@ public class Rayleigh: Helpers
     /// </summary>
     private void DrawPlots(string path, string kind, string id, IList<Vector> control, IList<Vector> state, double dt)
     {
-        var id2 = id.Replace("_", " ");
-        var title = $"{kind} {id2}";
+        var caseID = id.Replace("_", " ");
+        var title = $"{kind} {caseID}";
         GraphicProcesses.Add(new Plot().Draw(
             Plot.Combine(control, state),
             new[]

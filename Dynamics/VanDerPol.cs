@@ -69,17 +69,17 @@ public class VanDerPol: Helpers
             [1] = 0.0
         };
         // 81 points at a step of 0.1 give a horizon of 80 * 0.1 = 8 s.
-        const double dt_00 = 0.1;
-        const int step0 = 81;
-        // μ_ is captured by the delegates below, so a change here alters the dynamics and both
+        const double dt = 0.1;
+        const int step = 81;
+        // μ is captured by the delegates below, so a change here alters the dynamics and both
         // Jacobians together.
-        int μ_ = 1;
+        int μ = 1;
 
         // Right-hand side: x0' = x1 and x1' = μ(1 - x0^2) * x1 - x0 + m0.
         CalcDelegate[] COEF_A =
         {
             (in m, in x) => x[1],
-            (in m, in x) => μ_ * (1.0 - Sq(x[0])) * x[1] - x[0] + m[0]
+            (in m, in x) => μ * (1.0 - Sq(x[0])) * x[1] - x[0] + m[0]
         };
         // Jacobian of COEF_A with respect to x. Differentiating x1' by x0 gives -2μ * x0 * x1 - 1,
         // and by x1 gives μ(1 - x0^2). Keep this table matched to COEF_A.
@@ -89,7 +89,7 @@ public class VanDerPol: Helpers
                 (in m, in x) => 0.0, (in m, in x) => 1.0
             },
             {
-                (in m, in x) => -(2.0 * μ_* x[0] * x[1] + 1), (in m, in x) => μ_* (1.0 - Sq(x[0]))
+                (in m, in x) => -(2.0 * μ* x[0] * x[1] + 1), (in m, in x) => μ* (1.0 - Sq(x[0]))
             }
         };
 
@@ -105,25 +105,25 @@ public class VanDerPol: Helpers
             }
         };
 
-        ControlCase Task1 = new()
+        ControlCase exactGradsCase = new()
         {
             Id = "VanDerPol_ExactGrads",
             logLevel = LogLevels.Full,
             isPlotRequired = true,
             maxIterations = 10
         };
-        // The exact-gradient overload takes dt_00 before q; the numerical overload below takes
+        // The exact-gradient overload takes dt before q; the numerical overload below takes
         // them in the reverse order.
-        var Task1x = SQ.Create(COEF_A, COEF_Ax, COEF_Am, S,
-                R, x0, xf, dt_00, q, step0)
-            .Config(Task1)
+        var exactGrads = SQ.Create(COEF_A, COEF_Ax, COEF_Am, S,
+                R, x0, xf, dt, q, step)
+            .Config(exactGradsCase)
             .RunOptimization();
         
-            Task1x
+            exactGrads
             .Output2Csv("VanDerPol_ExactGrads", fmts)
             .Plots(DrawPlots, "VanDerPol_ExactGrads", true);
 
-        ControlCase Task2 = new()
+        ControlCase numGradsCase = new()
         {
             Id = "VanDerPol_NumGrads",
             logLevel = LogLevels.Full,
@@ -133,15 +133,15 @@ public class VanDerPol: Helpers
 
 
             // The vectors of 0.1 replace the analytic COEF_Ax and COEF_Am tables.
-            var Task2y = SQ.Create(COEF_A, new Vector(1, 0.1), new Vector(2, 0.1), S,
-                R, x0, xf, q, dt_00, step0)
-            .Config(Task2)
+            var numGrads = SQ.Create(COEF_A, new Vector(1, 0.1), new Vector(2, 0.1), S,
+                R, x0, xf, q, dt, step)
+            .Config(numGradsCase)
             .RunOptimization();
             
-                Task2y
+                numGrads
                 .Output2Csv("VanDerPol_NumGrads", fmts)
                 .Plots(DrawPlots, "VanDerPol_NumGrads", true);
-                Console.WriteLine($"End \"{"Van der Pol"}\"{Environment.NewLine}{Environment.NewLine}");
+                Console.WriteLine($"End \"Van der Pol\"{Environment.NewLine}{Environment.NewLine}");
     }
 
     /// <summary>
@@ -149,8 +149,8 @@ public class VanDerPol: Helpers
     /// </summary>
     private void DrawPlots(string path, string kind, string id, IList<Vector> control, IList<Vector> state, double dt)
     {
-        var id2 = id.Replace("_", " ");
-        var title = $"{kind} {id2}";
+        var caseID = id.Replace("_", " ");
+        var title = $"{kind} {caseID}";
         GraphicProcesses.Add(new Plot().Draw(
             Plot.Combine(control, state),
             new[]
