@@ -35,7 +35,7 @@ namespace IL.SQ
                      var xInit = simulation.xInit != null && simulation.xInit.Length > 0 ? new Vector(simulation.xInit) : dynamicSystem.InitialState;
                      // Plotting happens only for simulations that ask for it.
                      var action = simulation.isPlotRequired ? actionPlot : null;
-                     ((IBase)dynamicSystem).Simulate(simulation.titleSuffix, lstOutputConfig, (IList<Vector>)null, (IList<Matrix>)null, xInit, action);
+                     dynamicSystem.Simulate(simulation.titleSuffix, lstOutputConfig, (IList<Vector>)null, (IList<Matrix>)null, xInit, action);
                  }
              });
         }
